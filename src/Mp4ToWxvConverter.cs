@@ -217,7 +217,8 @@ public static class Mp4ToWxvConverter
             Height = (uint)media.Height,
             FrameRate = (float)media.FrameRate,
             SampleRate = media.HasAudio ? AudioSampleRate : 0,
-            DurationTicks = durationTicks
+            DurationTicks = durationTicks,
+            ChunkCount = (uint)(videoFrameCount + audioFrameCount)
         };
 
         using FileStream videoStream = new(videoPath, FileMode.Open, FileAccess.Read);
