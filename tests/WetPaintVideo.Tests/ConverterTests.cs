@@ -84,7 +84,7 @@ public sealed class ConverterTests : IDisposable
     }
 
     [Fact]
-    public void ConvertRejectsBadPaths()
+    public void ConvertRejectsBadInputs()
     {
         string input = MakeMedia("audio-only.mp4", false, true);
         string output = Path.Combine(folder, "out.wxv");
