@@ -283,9 +283,9 @@ public static class Mp4ToWxvConverter
 
     /// <summary>
     /// Finds a packet's length by walking its fields, then rewinds and copies the whole span. The
-    /// fields are a flags byte, an effect-marker count, 4 bytes plus 7 per effect marker, a
-    /// codec-marker count, and 3 bytes per codec marker. For example, one effect marker and no
-    /// codec markers gives 1+1+11+1 = 14 bytes.
+    /// fields are a flags byte, a voice count, 4 noise-band bytes plus 7 per voice, a transient
+    /// count, and 3 bytes per transient. For example, one voice and no transients gives
+    /// 1+1+11+1 = 14 bytes.
     /// </summary>
     private static byte[] ReadPxvaPacket(BinaryReader reader)
     {
@@ -293,12 +293,12 @@ public static class Mp4ToWxvConverter
         byte flags = reader.ReadByte();
         if (flags != 0) throw new InvalidDataException("Expected a PXVA keyframe packet.");
 
-        byte effectMarkerCount = reader.ReadByte();
+        byte voiceCount = reader.ReadByte();
         // Both counts are single bytes, so the skip is at most 4 + 255 × 7 = 1,789 and cannot
         // overflow int.
-        SkipExactly(reader, 4 + effectMarkerCount * 7);
-        byte codecMarkerCount = reader.ReadByte();
-        SkipExactly(reader, codecMarkerCount * 3);
+        SkipExactly(reader, 4 + voiceCount * 7);
+        byte transientCount = reader.ReadByte();
+        SkipExactly(reader, transientCount * 3);
 
         long end = reader.BaseStream.Position;
         // Rewinding lets the packet be copied byte for byte, its count fields included.

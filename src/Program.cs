@@ -82,15 +82,14 @@ public class Program
     }
 
     /// <summary>
-    /// Builds one 14-byte packet in the layout ReadPxvaPacket walks. The bytes are flags 0, an
-    /// effect-marker count of 1, four zero bytes, one seven-byte marker, and a codec-marker count
-    /// of 0.
+    /// Builds one 14-byte packet in the layout ReadPxvaPacket walks. The bytes are flags 0, a voice
+    /// count of 1, four zero noise-band bytes, one seven-byte voice, and a transient count of 0.
     /// </summary>
     private static byte[] GenerateAudioFrame(int frameIndex)
     {
         // The angle 440 × 2π × 1024 × frameIndex / sampleRate is reduced modulo 2π, then scaled by
         // a fixed factor and rounded into a ushort. Frame 0 gives 0.
-        ushort frequency = (ushort)Math.Round(
+        ushort phase = (ushort)Math.Round(
             440 * 2 * Math.PI * 1024 * frameIndex / sampleRate % (2 * Math.PI) * 10430.378350470453);
 
         using MemoryStream stream = new();
@@ -98,11 +97,11 @@ public class Program
         writer.Write(new byte());
         writer.Write((byte)1);
         writer.Write(new byte[4]);
-        // This byte and the three ushorts that follow make up the single seven-byte effect marker.
+        // This byte and the three ushorts that follow make up the single seven-byte voice.
         writer.Write(new byte());
         writer.Write((ushort)4400);
         writer.Write((ushort)16000);
-        writer.Write(frequency);
+        writer.Write(phase);
         writer.Write(new byte()); 
 
         return stream.ToArray();
