@@ -178,35 +178,33 @@ internal static class PxvaEncoder
             var frequency = refinedBin * sampleRate / FrameSize;
             if (frequency < 20 || frequency > maxAudibleHz) continue;
             var angleStep = TwoPi * frequency / sampleRate;
-            double cosineProjection = 0, sineProjection = 0;
-            double cosineNorm = 0, sineNorm = 0, crossTerm = 0;
-            double inPhaseProjection = 0, quadratureProjection = 0;
+            double sineNorm = 0, cosineNorm = 0, crossTerm = 0;
+            double sineProjection = 0, cosineProjection = 0;
             // Sine and cosine of the test frequency advance each sample by rotating through
             // angleStep, avoiding 2048 Sin/Cos calls.
-            double phaseSine = Math.Sin(angleStep), phaseCosine = Math.Cos(angleStep);
+            double angleSine = Math.Sin(angleStep), angleCosine = Math.Cos(angleStep);
             double harmonicSine = 0, harmonicCosine = 1;
             for (var i = 0; i < FrameSize; i++)
             {
-                // By the code, cosineProjection accumulates Σw·sin² and sineProjection Σw·cos²;
-                // crossTerm is Σw·sin·cos, and the last two sums project the frame onto sin and
-                // cos.
-                cosineProjection += window[i] * harmonicSine * harmonicSine;
-                sineProjection += window[i] * harmonicCosine * harmonicCosine;
+                // sineNorm accumulates Σw·sin² and cosineNorm Σw·cos²; crossTerm is Σw·sin·cos,
+                // and the last two sums project the frame onto sin and cos.
+                sineNorm += window[i] * harmonicSine * harmonicSine;
+                cosineNorm += window[i] * harmonicCosine * harmonicCosine;
                 crossTerm += window[i] * harmonicSine * harmonicCosine;
-                inPhaseProjection += frame[i] * window[i] * harmonicSine;
-                quadratureProjection += frame[i] * window[i] * harmonicCosine;
-                var nextSin = harmonicSine * phaseCosine + harmonicCosine * phaseSine;
-                harmonicCosine = harmonicCosine * phaseCosine - harmonicSine * phaseSine;
+                sineProjection += frame[i] * window[i] * harmonicSine;
+                cosineProjection += frame[i] * window[i] * harmonicCosine;
+                var nextSin = harmonicSine * angleCosine + harmonicCosine * angleSine;
+                harmonicCosine = harmonicCosine * angleCosine - harmonicSine * angleSine;
                 harmonicSine = nextSin;
             }
             // Cramer's rule gives gain a on sin and b on cos; a·sin x + b·cos x = A·sin(x+φ) with
             // A = √(a²+b²) and φ = atan2(b, a), the form SubtractVoices rebuilds.
-            var denominator2 = cosineProjection * sineProjection - crossTerm * crossTerm;
+            var determinant = sineNorm * cosineNorm - crossTerm * crossTerm;
             double sineGain, cosineGain, amplitude, phase;
-            if (denominator2 > 1e-12)
+            if (determinant > 1e-12)
             {
-                sineGain = (inPhaseProjection * sineProjection - quadratureProjection * crossTerm) / denominator2;
-                cosineGain = (quadratureProjection * cosineProjection - inPhaseProjection * crossTerm) / denominator2;
+                sineGain = (sineProjection * cosineNorm - cosineProjection * crossTerm) / determinant;
+                cosineGain = (cosineProjection * sineNorm - sineProjection * crossTerm) / determinant;
                 amplitude = Math.Sqrt(sineGain * sineGain + cosineGain * cosineGain);
                 phase = Math.Atan2(cosineGain, sineGain);
             }
