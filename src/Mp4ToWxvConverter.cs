@@ -209,7 +209,7 @@ public static class Mp4ToWxvConverter
     {
         double videoSeconds = videoFrameCount / media.FrameRate;
         double audioSeconds = audioSampleCount / (double)AudioSampleRate;
-        ulong durationTicks = checked((ulong)Math.Round(Math.Max(videoSeconds, audioSeconds) * 10_000_000.0));
+        ulong durationTicks = checked((ulong)Math.Round(Math.Max(videoSeconds, audioSeconds) * TimeSpan.TicksPerSecond));
 
         WXVHeader header = new()
         {
@@ -233,7 +233,7 @@ public static class Mp4ToWxvConverter
             string signature = Encoding.ASCII.GetString(audioReader.ReadBytes(4));
             byte version = audioReader.ReadByte();
             uint sampleRate = audioReader.ReadUInt32();
-            audioReader.BaseStream.Position = 21; // Return to the first frame after the header.
+            audioReader.BaseStream.Position = PxvaEncoder.HeaderSize; // Return to the first frame after the header.
             if (signature != "PXVA" || version != 3 || sampleRate != AudioSampleRate)
                 throw new InvalidDataException("The C# PXVA encoder produced an invalid header.");
         }
@@ -256,7 +256,7 @@ public static class Mp4ToWxvConverter
             // Audio timestamps advance 1,024 samples per frame. For example, frame 1 is at
             // round(1024 × 10,000,000 / 44,100) = 232,200 ticks.
             long audioTimestamp = audioFramesWritten < audioFrameCount
-                ? ToTicks(audioFramesWritten * 1024L, AudioSampleRate)
+                ? ToTicks(audioFramesWritten * PxvaEncoder.HopSize, AudioSampleRate)
                 : long.MaxValue;
 
             // Ties go to audio, so at timestamp 0 the first audio packet is written before the
