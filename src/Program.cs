@@ -58,8 +58,8 @@ public class Program
 
     private static byte[] GenerateFrame(int frameIndex)
     {
-        int frameWidth = 1920;
-        int frameHeight = 1080;
+        int frameWidth = (int)Width;
+        int frameHeight = (int)Height;
 
         byte[] pixelData = new byte[frameWidth * frameHeight * 4];
 
@@ -94,15 +94,15 @@ public class Program
 
         using MemoryStream stream = new();
         using BinaryWriter writer = new(stream);
-        writer.Write(new byte());
+        writer.Write((byte)0);
         writer.Write((byte)1);
         writer.Write(new byte[4]);
         // This byte and the three ushorts that follow make up the single seven-byte voice.
-        writer.Write(new byte());
+        writer.Write((byte)0);
         writer.Write((ushort)4400);
         writer.Write((ushort)16000);
         writer.Write(phase);
-        writer.Write(new byte()); 
+        writer.Write((byte)0);
 
         return stream.ToArray();
     }
